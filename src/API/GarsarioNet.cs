@@ -127,7 +127,7 @@ namespace IxbeTor.API
             return true;
         }
 
-        private GarsarioResponse response;
+        private GarsarioResponse response = new GarsarioResponse();
         public GarsarioResponse Response
         {
             get

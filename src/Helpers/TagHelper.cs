@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Phone.BackgroundAudio;
 using System.Windows.Threading;
 using System.Windows;
 using IxbeTor.API;

@@ -3,6 +3,15 @@ using IxbeTor.VO;
 
 namespace IxbeTor.Helpers
 {
+    public enum TaggingStatus
+    {
+        Idle,
+        Recording,
+        Uploading,
+        Matching,
+        Complete
+    }
+
     #region RecordingUpdate Event
     /// <summary>
     /// Raised about 60 times a second while recording; Volume is the offset peak level, 0.5 for
@@ -19,6 +28,8 @@ namespace IxbeTor.Helpers
             Volume = volume;
         }
     }
+
+    public delegate void RecordingUpdateEventHandler( object sender, RecordingUpdateEventArgs e );
     #endregion
 
     #region TaggingStatus Event
@@ -31,6 +42,8 @@ namespace IxbeTor.Helpers
             Status = status;
         }
     }
+
+    public delegate void TaggingStatusEventHandler( object sender, TaggingStatusEventArgs e );
     #endregion
 
     #region TaggingComplete Event
@@ -58,6 +71,8 @@ namespace IxbeTor.Helpers
             InGracePeriod = inGracePeriod;
         }
     }
+
+    public delegate void TaggingCompleteEventHandler( object sender, TaggingCompleteEventArgs e );
     #endregion
 
     #region TaggingIncomplete Event
@@ -80,5 +95,7 @@ namespace IxbeTor.Helpers
             OrbitErrorCode = orbitErrorCode;
         }
     }
+
+    public delegate void TaggingIncompleteEventHandler( object sender, TaggingIncompleteEventArgs e );
     #endregion
 }

@@ -173,6 +173,24 @@ namespace IxbeTor.Model {
 		}
 
         /// <summary>
+        /// A new collection at each read, as MainPage binds it: the newest tags first (at most
+        /// nine), then one tag with Id -1 that opens the whole list.
+        /// </summary>
+        public ObservableCollection<TagVO> RecentTags {
+            get {
+                ObservableCollection<TagVO> recentTags = new ObservableCollection<TagVO>();
+                foreach (TagVO tagVO in this.Tags.Reverse().Take(9)) {
+                    recentTags.Add(tagVO);
+                }
+                TagVO allTags = new TagVO();
+                allTags.Id = -1;
+                allTags.Title = "all tags";
+                recentTags.Add(allTags);
+                return recentTags;
+            }
+        }
+
+        /// <summary>
         /// Linear scan that returns the first tag with a matching Id, or null when none matches.
         /// </summary>
         public TagVO GetTagById(int id) {
