@@ -247,6 +247,10 @@ namespace IxbeTor.Controls
             var contactSupportMI = new ApplicationBarMenuItem(Resource1.ApplicationBarContactSupportItem);
             contactSupportMI.Click += new EventHandler(ContactSupport_Click);
             ApplicationBar.MenuItems.Add(contactSupportMI);
+
+            var zunePassMI = new ApplicationBarMenuItem("zune pass");
+            zunePassMI.Click += new EventHandler(ZunePass_Click);
+            ApplicationBar.MenuItems.Add(zunePassMI);
         }
 
         private void MainPage_Loaded(object sender, RoutedEventArgs e)

@@ -46,6 +46,20 @@ namespace IxbeTor.Controls
             ApplicationBarMenuItem contactSupportMenuItem = new ApplicationBarMenuItem(Resource1.ApplicationBarContactSupportItem);
             contactSupportMenuItem.Click += ContactSupport_Click;
             this.ApplicationBar.MenuItems.Add(contactSupportMenuItem);
+
+            ApplicationBarMenuItem zunePassMenuItem = new ApplicationBarMenuItem("zune pass");
+            zunePassMenuItem.Click += ZunePass_Click;
+            this.ApplicationBar.MenuItems.Add(zunePassMenuItem);
+        }
+
+        /// <summary>
+        /// Fills the three lists from AppState's tags: newest first, then by artist, then by title.
+        /// </summary>
+        private void FillListBoxes()
+        {
+            DateSortListBox.ItemsSource = Model.AppState.Instance.Tags.Reverse().ToList();
+            ArtistSortListBox.ItemsSource = Model.AppState.Instance.Tags.OrderBy(t => t.Artist).ToList();
+            TitleSortListBox.ItemsSource = Model.AppState.Instance.Tags.OrderBy(t => t.Title).ToList();
         }
 
         #endregion Private Methods
@@ -93,6 +107,8 @@ namespace IxbeTor.Controls
             }
 
             Visibility = Visibility.Visible;
+
+            FillListBoxes();
 
             // Pivot indices 0, 1 and 2 stand for date, artist and title. This must match the XAML
             // order and OnNavigatedFrom.
@@ -216,6 +232,7 @@ namespace IxbeTor.Controls
                 // Selections are cleared first so no list still has the deleted tag selected.
                 clearListBox();
                 Command.DeleteTagCommand.Execute(tagVO);
+                FillListBoxes();
             }
         }
 
