@@ -227,7 +227,7 @@ namespace IxbeTor.Helpers
             int peak = 0;
 
             // Volume is taken from the peak positive 16-bit sample in this buffer.
-            for ( int counter = 0; counter < numberOfBytes / 2; counter += 2 )
+            for ( int counter = 0; counter < numberOfBytes; counter += 2 )
             {
                 Int16 sample = BitConverter.ToInt16( recordBuffer, counter );
                 peak = System.Math.Max( sample, peak );
