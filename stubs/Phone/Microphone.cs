@@ -4,8 +4,7 @@
 // where it is unset or has run out).
 using System;
 using System.IO;
-using System.Threading;
-using System.Windows;
+using System.Windows.Threading;
 
 namespace Microsoft.Xna.Framework.Audio
 {
@@ -16,13 +15,21 @@ namespace Microsoft.Xna.Framework.Audio
         private static readonly Microphone defaultMicrophone = new Microphone();
 
         private readonly object gate = new object();
-        private Timer timer;
+        private readonly DispatcherTimer timer = new DispatcherTimer();
         private byte[] sound = new byte[0];
         private int position;
 
         private Microphone()
         {
             BufferDuration = TimeSpan.FromMilliseconds(1000);
+            timer.Tick += delegate
+            {
+                EventHandler<EventArgs> handler = BufferReady;
+                if (handler != null)
+                {
+                    handler(this, EventArgs.Empty);
+                }
+            };
         }
 
         public static Microphone Default
@@ -43,30 +50,16 @@ namespace Microsoft.Xna.Framework.Audio
         {
             lock (gate)
             {
-                if (timer != null)
-                {
-                    return;
-                }
                 sound = ReadPcm(Environment.GetEnvironmentVariable("IXBETOR_MICROPHONE"));
                 position = 0;
-
-                Timer started = null;
-                started = new Timer(delegate { Deployment.Current.Dispatcher.BeginInvoke(delegate { RaiseBufferReady(started); }); });
-                timer = started;
-                timer.Change(BufferDuration, BufferDuration);
             }
+            timer.Interval = BufferDuration;
+            timer.Start();
         }
 
         public void Stop()
         {
-            lock (gate)
-            {
-                if (timer != null)
-                {
-                    timer.Dispose();
-                    timer = null;
-                }
-            }
+            timer.Stop();
         }
 
         public int GetData(byte[] buffer)
@@ -81,22 +74,6 @@ namespace Microsoft.Xna.Framework.Audio
                 }
                 position += count;
                 return count;
-            }
-        }
-
-        private void RaiseBufferReady(Timer source)
-        {
-            lock (gate)
-            {
-                if (timer != source)
-                {
-                    return;
-                }
-            }
-            EventHandler<EventArgs> handler = BufferReady;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
             }
         }
 
