@@ -136,7 +136,7 @@ namespace IxbeTor.Tests
             AppState.Instance.GarsarioConfig.token = "not the token";
             ConfigHelper.ConfigCompleteEventArgs wrongToken = RunConfig();
             Assert.False(wrongToken.ConfigSuccessful);
-            Assert.NotEqual(0, wrongToken.ErrorCode);
+            Assert.Equal(StandInServer.ErrorBadToken, wrongToken.ErrorCode);
 
             AppState.Instance.GarsarioConfig = new IxbeTor.API.GarsarioConfig();
             AppState.Instance.GarsarioConfig.hostname = "localhost:" + server.Port;
@@ -165,7 +165,7 @@ namespace IxbeTor.Tests
             UserDetailsHelper.UserDetailsCompleteEventArgs wrongToken = RunUserDetails(false);
             Assert.False(wrongToken.UserDetailsSuccessful);
             Assert.False(wrongToken.IsAsPartOfCreditCheck);
-            Assert.NotEqual(0, wrongToken.ErrorCode);
+            Assert.Equal(StandInServer.ErrorBadToken, wrongToken.ErrorCode);
             Assert.False(AppState.Instance.HasCredit(500));
             Assert.Null(AppState.Instance.UpgradeAppId);
         }
