@@ -146,6 +146,7 @@ namespace IxbeTor.Tests
             Assert.False(disabled.ConfigSuccessful);
             Assert.Equal("This service is no longer available.", disabled.AlertMessage);
             Assert.Equal(DateTime.MinValue, AppState.Instance.LastConfigDateTime);
+            Assert.False(ConfigHelper.Instance.GettingConfig);
         }
 
         [Fact]

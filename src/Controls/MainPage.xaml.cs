@@ -167,15 +167,15 @@ namespace IxbeTor.Controls
         {
             Instance = this;
             InitializeComponent();
-            this.SetBinding(MainPage.IsNetworkAvailableProperty, new Binding("IsNetworkAvailable"));
-            this.SetBinding(MainPage.IsEulaAgreedProperty, new Binding("IsEulaAgreed"));
-            this.HasStartupConfigError = false;
-
             // Copies the current value in case the binding has no data context yet. The explicit
             // update runs because the changed callback does not fire when the value stays at its
             // false default.
             IsNetworkAvailable = AppState.Instance.IsNetworkAvailable;
             UpdateIsNetworkAvailable();
+            this.SetBinding(MainPage.IsNetworkAvailableProperty, new Binding("IsNetworkAvailable"));
+            this.SetBinding(MainPage.IsEulaAgreedProperty, new Binding("IsEulaAgreed"));
+            this.HasStartupConfigError = false;
+
             this.State = MainPageState.FirstLoadState; 
 
             this.Loaded += new RoutedEventHandler(MainPage_Loaded);

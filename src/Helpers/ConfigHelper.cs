@@ -109,6 +109,7 @@ namespace IxbeTor.Helpers {
             // means we've been disabled!
             if (!string.IsNullOrEmpty(args.messageKo)) {
                 SetLastConfigDateTimeCommand.Execute(DateTime.MinValue);
+                this.GettingConfig = false;
                 this.ConfigCompleteEvent(this, new ConfigCompleteEventArgs(false, args.messageKo, 0));
                 return;
             }
@@ -126,6 +127,7 @@ namespace IxbeTor.Helpers {
                     SetDeviceIdCommand.Execute(this.DeviceId);
                     return;
                 } else {
+                    this.GettingConfig = false;
                     this.ConfigCompleteEvent(this, new ConfigCompleteEventArgs(false, Resource1.OfflineErrorAlert, 0));
 
                     return;
@@ -158,6 +160,7 @@ namespace IxbeTor.Helpers {
             }
 
             if (string.IsNullOrEmpty(args.serviceId)) {
+                this.GettingConfig = false;
                 this.ConfigCompleteEvent(this, new ConfigCompleteEventArgs(false, Resource1.OfflineErrorAlert, 0));
 
                 return;

@@ -137,6 +137,7 @@ namespace IxbeTor.Controls.Overlays
         {
             if ( e.MatchSuccessful )
             {
+                MainPage.Instance.State = MainPage.MainPageState.MainState;
                 MainPage.Instance.NavigationService.Navigate( new Uri( "/IxbeTor;component/Controls/TagDetailPage.xaml?tagId=" + e.Tag.Id, UriKind.RelativeOrAbsolute ) );
 
                 // The detail page is opened first; the user details refresh then runs in the
