@@ -110,6 +110,8 @@ namespace IxbeTor.Tests
             Assert.Equal(1600, low.Length);
             Assert.InRange(Peak(low, 48), 9000, 11000);
             Assert.InRange(Peak(high, 48), 0, 1000);
+            // An odd sample count: the last even position still gives an output sample.
+            Assert.Equal(4, Resample.DoResample(new byte[6]).Length);
         }
 
         [Fact]
@@ -131,6 +133,11 @@ namespace IxbeTor.Tests
             Assert.Equal("fact", Encoding.ASCII.GetString(file, 38, 4));
             Assert.Equal("data", Encoding.ASCII.GetString(file, 50, 4));
             Assert.Equal(alaw, file.Skip(58).ToArray());
+
+            WaveFile.WaveHeader read = new WaveFile.WaveHeader();
+            Assert.Equal(alaw, WaveFile.ReadWaveFile(new MemoryStream(file), ref read));
+            Assert.Equal(6, read.format_tag);
+            Assert.Equal(alaw.Length, read.data_size);
         }
     }
 }

@@ -159,11 +159,18 @@ namespace IxbeTor.Tests
         {
             server.GrantCredit(500);
             WriteTone(660);
+            int updates = 0;
+            TagHelper.Instance.RecordingUpdateEvent = delegate { Interlocked.Increment(ref updates); };
             TestState.OnUiThread(delegate { TagHelper.Instance.StartTagging(TagHelper.StartTaggingState.kStartFromRecording); });
             Thread.Sleep(500);
 
             TestState.OnUiThread(TagHelper.Instance.CancelTagging);
+            int updatesAtCancel = updates;
             Thread.Sleep(9000);
+            TagHelper.Instance.RecordingUpdateEvent = null;
+
+            Assert.True(updatesAtCancel > 0);
+            Assert.Equal(updatesAtCancel, updates);
 
             Assert.Equal(new[] { TaggingStatus.Recording, TaggingStatus.Idle }, statuses);
             Assert.Equal(0, server.RecognitionCount);

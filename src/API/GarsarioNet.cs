@@ -182,12 +182,21 @@ namespace IxbeTor.API
         private void ConfigWriteCallback(IAsyncResult asynchronousResult)
         {
             requestEvent.Set();
-            HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
-            postStream.Write(encryptedData, 0, encryptedData.Length);
-            postStream.Close();
+            try
+            {
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
+                postStream.Write(encryptedData, 0, encryptedData.Length);
+                postStream.Close();
 
-            httpWebRequest.BeginGetResponse(new AsyncCallback(ConfigReadCallback), httpWebRequest);
+                httpWebRequest.BeginGetResponse(new AsyncCallback(ConfigReadCallback), httpWebRequest);
+            }
+            catch (Exception)
+            {
+                // A network failure, or the abort after doTimeoutRequest's five seconds, ends
+                // the request here: it is reported as a failed call, as the read callback does.
+                Deployment.Current.Dispatcher.BeginInvoke(new Action<FinishedConfigEventArgs>(this.FinishWithServiceId), new FinishedConfigEventArgs("", "", "", "", -1, "", false));
+            }
         }
         private void ConfigReadCallback(IAsyncResult asynchronousResult)
         {
@@ -348,12 +357,25 @@ namespace IxbeTor.API
         private void UserDetailsWriteCallback(IAsyncResult asynchronousResult)
         {
             requestEvent.Set();
-            HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
-            postStream.Write(encryptedData, 0, encryptedData.Length);
-            postStream.Close();
+            try
+            {
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
+                postStream.Write(encryptedData, 0, encryptedData.Length);
+                postStream.Close();
 
-            httpWebRequest.BeginGetResponse(new AsyncCallback(UserDetailsReadCallback), httpWebRequest);
+                httpWebRequest.BeginGetResponse(new AsyncCallback(UserDetailsReadCallback), httpWebRequest);
+            }
+            catch (Exception)
+            {
+                if (FinishedUserDetailsHandler != null)
+                {
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        FinishedUserDetailsHandler.Invoke(this, new FinishedUserDetailsEventArgs("", new ObservableCollection<int>(), false));
+                    });
+                }
+            }
         }
         private void UserDetailsReadCallback(IAsyncResult asynchronousResult)
         {
@@ -489,12 +511,25 @@ namespace IxbeTor.API
         private void RecognitionWriteCallback(IAsyncResult asynchronousResult)
         {
             requestEvent.Set();
-            HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
-            postStream.Write(encryptedData, 0, encryptedData.Length);
-            postStream.Close();
+            try
+            {
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
+                postStream.Write(encryptedData, 0, encryptedData.Length);
+                postStream.Close();
 
-            httpWebRequest.BeginGetResponse(new AsyncCallback(RecognitionReadCallback), httpWebRequest);
+                httpWebRequest.BeginGetResponse(new AsyncCallback(RecognitionReadCallback), httpWebRequest);
+            }
+            catch (Exception)
+            {
+                if (FinishedRecognitionHandler != null)
+                {
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        FinishedRecognitionHandler.Invoke(this, new FinishedRecognitionEventArgs(0, false));
+                    });
+                }
+            }
         }
         private void RecognitionReadCallback(IAsyncResult asynchronousResult)
         {
@@ -587,12 +622,19 @@ namespace IxbeTor.API
         private void ResultWriteCallback(IAsyncResult asynchronousResult)
         {
             requestEvent.Set();
-            HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
-            postStream.Write(encryptedData, 0, encryptedData.Length);
-            postStream.Close();
+            try
+            {
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                Stream postStream = httpWebRequest.EndGetRequestStream(asynchronousResult);
+                postStream.Write(encryptedData, 0, encryptedData.Length);
+                postStream.Close();
 
-            httpWebRequest.BeginGetResponse(new AsyncCallback(ResultReadCallback), httpWebRequest);
+                httpWebRequest.BeginGetResponse(new AsyncCallback(ResultReadCallback), httpWebRequest);
+            }
+            catch (Exception)
+            {
+                Deployment.Current.Dispatcher.BeginInvoke(new Action<TagVO, bool, bool>(this.FinishWithTag), null, true, false);
+            }
         }
         private void ResultReadCallback(IAsyncResult asynchronousResult)
         {

@@ -26,9 +26,11 @@ namespace IxbeTor.API
         /// </summary>
         private static void BuildDecimateTable()
         {
-            decimation_2_1_table16 = new short[decimation_2_1_table32.Length];
+            short[] table = new short[decimation_2_1_table32.Length];
             // An arithmetic shift keeps the sign; for example -96367 >> 16 gives -2.
-            for (int i = 0; i < decimation_2_1_table16.Length; i++) decimation_2_1_table16[i] = (short)(decimation_2_1_table32[i] >> 16);
+            for (int i = 0; i < table.Length; i++) table[i] = (short)(decimation_2_1_table32[i] >> 16);
+            // Published only once filled, so a concurrent first call never sees a partial table.
+            decimation_2_1_table16 = table;
         }
 
         // Do the resampling. Convert to short, faster to manipulate
@@ -42,9 +44,9 @@ namespace IxbeTor.API
             // Reads little-endian pairs on this platform; a trailing odd byte is dropped.
             for (int i = 0; i < wavedata_short.Length; i++) wavedata_short[i] = BitConverter.ToInt16(waveData, i * 2);
 
-            // One output sample for every two input samples; for example 1000 input shorts give
-            // 500 output shorts.
-            short[] destdata = new short[wavedata_short.Length / 2];
+            // One output sample for every even input position; for example 1000 input shorts give
+            // 500 output shorts, and 3 give 2.
+            short[] destdata = new short[(wavedata_short.Length + 1) / 2];
             short[] segment = new short[decimation_2_1_table16.Length];
             // Starts the filter history at silence so the first outputs ramp in from zero.
             for (int i = 1; i < decimation_2_1_table16.Length; i++) segment[i] = 0;  // debut du tableau 0

@@ -21,11 +21,12 @@ namespace IxbeTor.API
 
             /// <summary>
             /// Defaults describe 16-bit mono PCM; callers override the format fields for other
-            /// encodings. size is data plus 50 bytes of header after the size field.
+            /// encodings. size is data plus 50 bytes of header after the size field, or 38 without
+            /// the fact chunk that only compressed files carry.
             /// </summary>
             public WaveHeader( int _size, int _sampleRate, bool _compressed )
             {
-                size = _size + 50;
+                size = _size + ( _compressed ? 50 : 38 );
                 format_tag = (short)1;
                 channels = (short)1;
                 block_align = (short)2;
@@ -41,9 +42,8 @@ namespace IxbeTor.API
         }
 
         /// <summary>
-        /// Reads the fields in the exact order WriteWaveFile writes them, skipping no chunks, so it
-        /// only fits files without a fact chunk. The stream is always closed; null means not
-        /// RIFF/WAVE.
+        /// Reads the fields in the order WriteWaveFile writes them, skipping the fmt extension and
+        /// a fact chunk. The stream is always closed; null means not RIFF/WAVE.
         /// </summary>
         public static byte[] ReadWaveFile( MemoryStream ms, ref WaveHeader header )
         {
@@ -79,8 +79,16 @@ namespace IxbeTor.API
                         header.block_align = System.BitConverter.ToInt16( arr, 0 );
                         ms.Read( arr, 0, 2 );
                         header.bits_per_sample = System.BitConverter.ToInt16( arr, 0 );
+                        ms.Seek( header.format_length - 16, SeekOrigin.Current );
                         ms.Read( arr, 0, 4 );
                         ChunkID = System.Text.Encoding.UTF8.GetString( arr, 0, 4 );
+                        if ( ChunkID == "fact" )
+                        {
+                            ms.Read( arr, 0, 4 );
+                            ms.Seek( System.BitConverter.ToInt32( arr, 0 ), SeekOrigin.Current );
+                            ms.Read( arr, 0, 4 );
+                            ChunkID = System.Text.Encoding.UTF8.GetString( arr, 0, 4 );
+                        }
 
                         ms.Read( arr, 0, 4 );
                         header.data_size = System.BitConverter.ToInt32( arr, 0 );

@@ -165,6 +165,7 @@ namespace IxbeTor.Helpers
             stopRecording();
             stopUploading();
             stopMatching();
+            taggingUpdateTimer.Stop();
 
             this.ChangeTaggingStatus( TaggingStatus.Idle );
         }

@@ -524,17 +524,18 @@ namespace IxbeTor.Model {
                         }
                     }
 
-                    // The old file is deleted before the new one is written. A failure in between
-                    // leaves no saved state.
-                    if (store.FileExists(_LocalFileName)) {
-                        store.DeleteFile(_LocalFileName);
-                    }
-
-                    using (IsolatedStorageFileStream iStream = store.CreateFile(_LocalFileName)) {
+                    // The new state is written beside the old file, which is replaced only once the
+                    // write has succeeded; a failed write leaves the old saved state.
+                    using (IsolatedStorageFileStream iStream = store.CreateFile(_LocalFileName + ".new")) {
                         using (StreamWriter sw = new StreamWriter(iStream)) {
                             sw.Write(stringBuilder.ToString());
                         }
                     }
+
+                    if (store.FileExists(_LocalFileName)) {
+                        store.DeleteFile(_LocalFileName);
+                    }
+                    store.MoveFile(_LocalFileName + ".new", _LocalFileName);
                 }
             } catch (System.IO.IsolatedStorage.IsolatedStorageException) {
             } catch (IOException ioe) {
