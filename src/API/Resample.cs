@@ -68,7 +68,7 @@ namespace IxbeTor.API
                     }
                     // Dividing by the tap sum normalises the gain to about one, so a constant
                     // input stays near the same level.
-                    destdata[(int)(i / 2)] = (short)(result / sum);
+                    destdata[i / 2] = (short)(result / sum);
                 }
                 // Shifts the history after the output so the next sample lands in slot 0.
                 for (int j = decimation_2_1_table16.Length - 1; j > 0; j--)

@@ -27,13 +27,13 @@ namespace IxbeTor.API
             public WaveHeader( int _size, int _sampleRate, bool _compressed )
             {
                 size = _size + ( _compressed ? 50 : 38 );
-                format_tag = (short)1;
-                channels = (short)1;
-                block_align = (short)2;
-                bits_per_sample = (short)16;
+                format_tag = 1;
+                channels = 1;
+                block_align = 2;
+                bits_per_sample = 16;
                 // 18 matches the fmt chunk written below, which includes a zero 2-byte extension
                 // size.
-                format_length = (ushort)18; // Length of format data as listed above
+                format_length = 18; // Length of format data as listed above
                 sample_rate = _sampleRate;
                 avg_bytes_sec = _sampleRate * 2;
                 data_size = _size;
@@ -143,7 +143,7 @@ namespace IxbeTor.API
                 if ( header.compressed )
                 {
                     ms.Write( System.Text.Encoding.UTF8.GetBytes( "fact" ), 0, 4 );
-                    ms.Write( System.BitConverter.GetBytes( (int)4 ), 0, 4 );
+                    ms.Write( System.BitConverter.GetBytes( 4 ), 0, 4 );
                     ms.Write( System.BitConverter.GetBytes( waveData.Length ), 0, 4 );
                 }
 

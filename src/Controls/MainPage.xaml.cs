@@ -521,7 +521,7 @@ namespace IxbeTor.Controls
             // A single item counts as no tags, so the empty message shows for a count of 0 or 1.
             if(count > 1)
             {
-                var rows = (int)Math.Ceiling((double)count / 2.0);
+                var rows = (int)Math.Ceiling(count / 2.0);
                 RecentTagsGrid.Width = rows * itemWidth;
                 NoTagsTextBlock.Visibility = Visibility.Collapsed;
                 RecentTagsListBox.Visibility = Visibility.Visible;

@@ -235,7 +235,7 @@ namespace IxbeTor.Helpers
             }
 
             // Peak scaled to 0..1, then offset by 0.5, so silence reports 0.5 and full scale 1.5.
-            this.LastVolume = (double)peak / (double)Int16.MaxValue + 0.5;
+            this.LastVolume = (double)peak / Int16.MaxValue + 0.5;
 
             recordLength += numberOfBytes;
             recordStream.Write( recordBuffer, 0, numberOfBytes );
