@@ -11,8 +11,7 @@ namespace IxbeTor
         /// </summary>
         public static XElement GetElementIgnoreNamespace(this XElement root, XNamespace namespaceName, String elementName)
         {
-            XElement element = null;
-            element = root.Element(namespaceName + elementName);
+            XElement element = root.Element(namespaceName + elementName);
             if (element == null)
             {
                 element = root.Element(elementName);

@@ -8,9 +8,8 @@ namespace IxbeTor.Command
         {
             Model.AppState.Instance.Load();
             
-            Application app = Application.Current;
             // Resources.Add throws on a duplicate key, so this must run once only.
-            app.Resources.Add("AppStateInstance", Model.AppState.Instance);
+            Application.Current.Resources.Add("AppStateInstance", Model.AppState.Instance);
         }
     }
 }

@@ -77,8 +77,7 @@ namespace IxbeTor.Helpers {
 
             this.garsarioNet = new GarsarioNet();
 
-            GarsarioRequest garsarioRequest;
-            garsarioRequest = new GarsarioRequest();
+            GarsarioRequest garsarioRequest = new GarsarioRequest();
             garsarioRequest.hostname = AppState.Instance.GarsarioConfig.hostname;
             garsarioRequest.port = AppState.Instance.GarsarioConfig.port;
             garsarioRequest.path = AppState.Instance.GarsarioConfig.getconfig;

@@ -252,9 +252,7 @@ namespace IxbeTor.Helpers
 
         private void processAudio()
         {
-            byte[] recordBufferTrimmed = new byte[recordStream.Length / 2];
-
-            recordBufferTrimmed = Resample.DoResample( recordStream.ToArray() );
+            byte[] recordBufferTrimmed = Resample.DoResample( recordStream.ToArray() );
 
             resampleStream = new MemoryStream();
             resampleStream.Write( recordBufferTrimmed, 0, recordBufferTrimmed.Length );

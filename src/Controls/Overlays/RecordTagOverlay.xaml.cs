@@ -83,10 +83,9 @@ namespace IxbeTor.Controls.Overlays
 
         private void OnRecordingUpdate( object sender, RecordingUpdateEventArgs e )
         {
-            TimeSpan timeElapsed = e.TimeElapsed;
             // Fraction of the recording done, e.g. 3 s of a 10 s sample gives 0.3; it can pass 1
             // if the timer ticks after the last buffer.
-            double barFraction = timeElapsed.TotalSeconds / IxbeTor.Model.AppState.Instance.SampleSeconds;
+            double barFraction = e.TimeElapsed.TotalSeconds / IxbeTor.Model.AppState.Instance.SampleSeconds;
             _PartialEllipse.FillAmount = barFraction;
 
             CompositeTransform transform = _PartialEllipse.RenderTransform as CompositeTransform;
