@@ -327,15 +327,15 @@ namespace IxbeTor.API
             char[] encrypt_model = encryptKey.encString(request.model);
             char[] encrypt_appid = encryptKey.encString(request.appid);
 
-            string parameterTemplate2 = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"" + Environment.NewLine + Environment.NewLine + "{2}" + Environment.NewLine;
+            string parameterTemplate = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"" + Environment.NewLine + Environment.NewLine + "{2}" + Environment.NewLine;
 
             string boundary = "AJ8xP50454bf20Gp";
-            string postString = String.Format(parameterTemplate2, boundary, "cryptToken", new string(encrypt_token)) +
-                                String.Format(parameterTemplate2, boundary, "deviceId", new string(encrypt_deviceId)) +
-                                String.Format(parameterTemplate2, boundary, "service", request.service) +
-                                String.Format(parameterTemplate2, boundary, "language", request.language) +
-                                String.Format(parameterTemplate2, boundary, "deviceModel", new string(encrypt_model)) +
-                                String.Format(parameterTemplate2, boundary, "applicationIdentifier", new string(encrypt_appid));
+            string postString = String.Format(parameterTemplate, boundary, "cryptToken", new string(encrypt_token)) +
+                                String.Format(parameterTemplate, boundary, "deviceId", new string(encrypt_deviceId)) +
+                                String.Format(parameterTemplate, boundary, "service", request.service) +
+                                String.Format(parameterTemplate, boundary, "language", request.language) +
+                                String.Format(parameterTemplate, boundary, "deviceModel", new string(encrypt_model)) +
+                                String.Format(parameterTemplate, boundary, "applicationIdentifier", new string(encrypt_appid));
 
             string trailerTemplate = "--" + boundary + "--";
 
@@ -476,19 +476,19 @@ namespace IxbeTor.API
             char[] encrypt_audio_size = encryptKey.encString(audioSize);
             byte[] encrypt_audio = encryptKey.encBinary(audio, audio_size);
 
-            string parameterTemplate = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"; filename=\"{2}\"" + Environment.NewLine + "Content-Type: {3}" + Environment.NewLine + Environment.NewLine;
-            string parameterTemplate2 = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"" + Environment.NewLine + Environment.NewLine + "{2}" + Environment.NewLine;
+            string fileParameterTemplate = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"; filename=\"{2}\"" + Environment.NewLine + "Content-Type: {3}" + Environment.NewLine + Environment.NewLine;
+            string parameterTemplate = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"" + Environment.NewLine + Environment.NewLine + "{2}" + Environment.NewLine;
 
             string boundary = "AJ8xP50454bf20Gp";
-            string postString = String.Format(parameterTemplate2, boundary, "cryptToken", new string(encrypt_token)) +
-                                String.Format(parameterTemplate2, boundary, "deviceId", new string(encrypt_deviceId)) +
-                                String.Format(parameterTemplate2, boundary, "service", request.service) +
-                                String.Format(parameterTemplate2, boundary, "language", request.language) +
-                                String.Format(parameterTemplate2, boundary, "deviceModel", new string(encrypt_model)) +
-                                String.Format(parameterTemplate2, boundary, "applicationIdentifier", new string(encrypt_appid)) +
-                                String.Format(parameterTemplate2, boundary, "tagDate", new string(encrypt_timestamp)) +
-                                String.Format(parameterTemplate2, boundary, "sampleBytes", new string(encrypt_audio_size)) +
-                                String.Format(parameterTemplate, boundary, "sample", filename, "application/octet-stream");
+            string postString = String.Format(parameterTemplate, boundary, "cryptToken", new string(encrypt_token)) +
+                                String.Format(parameterTemplate, boundary, "deviceId", new string(encrypt_deviceId)) +
+                                String.Format(parameterTemplate, boundary, "service", request.service) +
+                                String.Format(parameterTemplate, boundary, "language", request.language) +
+                                String.Format(parameterTemplate, boundary, "deviceModel", new string(encrypt_model)) +
+                                String.Format(parameterTemplate, boundary, "applicationIdentifier", new string(encrypt_appid)) +
+                                String.Format(parameterTemplate, boundary, "tagDate", new string(encrypt_timestamp)) +
+                                String.Format(parameterTemplate, boundary, "sampleBytes", new string(encrypt_audio_size)) +
+                                String.Format(fileParameterTemplate, boundary, "sample", filename, "application/octet-stream");
 
             string trailerTemplate = Environment.NewLine + "--" + boundary + "--";
 
@@ -590,18 +590,18 @@ namespace IxbeTor.API
             char[] encrypt_artwidth = encryptKey.encString(art_width.ToString());
             char[] encrypt_requestId = encryptKey.encString(requestId);
 
-            string parameterTemplate2 = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"" + Environment.NewLine + Environment.NewLine + "{2}" + Environment.NewLine;
+            string parameterTemplate = "--{0}" + Environment.NewLine + "Content-Disposition: form-data; name=\"{1}\"" + Environment.NewLine + Environment.NewLine + "{2}" + Environment.NewLine;
 
             string boundary = "AJ8xP50454bf20Gp";
-            string postString = String.Format(parameterTemplate2, boundary, "cryptToken", new string(encrypt_token)) +
-                                String.Format(parameterTemplate2, boundary, "deviceId", new string(encrypt_deviceId)) +
-                                String.Format(parameterTemplate2, boundary, "service", request.service) +
-                                String.Format(parameterTemplate2, boundary, "language", request.language) +
-                                String.Format(parameterTemplate2, boundary, "deviceModel", new string(encrypt_model)) +
-                                String.Format(parameterTemplate2, boundary, "applicationIdentifier", new string(encrypt_appid)) +
-                                String.Format(parameterTemplate2, boundary, "timeout", new string(encrypt_timeout)) +
-                                String.Format(parameterTemplate2, boundary, "coverartSize", new string(encrypt_artwidth)) +
-                                String.Format(parameterTemplate2, boundary, "requestId", new string(encrypt_requestId));
+            string postString = String.Format(parameterTemplate, boundary, "cryptToken", new string(encrypt_token)) +
+                                String.Format(parameterTemplate, boundary, "deviceId", new string(encrypt_deviceId)) +
+                                String.Format(parameterTemplate, boundary, "service", request.service) +
+                                String.Format(parameterTemplate, boundary, "language", request.language) +
+                                String.Format(parameterTemplate, boundary, "deviceModel", new string(encrypt_model)) +
+                                String.Format(parameterTemplate, boundary, "applicationIdentifier", new string(encrypt_appid)) +
+                                String.Format(parameterTemplate, boundary, "timeout", new string(encrypt_timeout)) +
+                                String.Format(parameterTemplate, boundary, "coverartSize", new string(encrypt_artwidth)) +
+                                String.Format(parameterTemplate, boundary, "requestId", new string(encrypt_requestId));
 
             string trailerTemplate = "--" + boundary + "--";
 
