@@ -463,14 +463,14 @@ namespace IxbeTor.Controls
 
         private void ListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ListBox item = sender as ListBox;
+            ListBox listBox = sender as ListBox;
 
-            if (!_Loaded || item.SelectedItem == null)
+            if (!_Loaded || listBox.SelectedItem == null)
             {
                 return;
             }
 
-            var selectedTagVO = item.SelectedItem as TagVO;
+            var selectedTagVO = listBox.SelectedItem as TagVO;
 
             // Id -1 marks the entry that opens the full tag list rather than a single tag.
             if (selectedTagVO.Id == -1)
@@ -484,7 +484,7 @@ namespace IxbeTor.Controls
                 NavigationService.Navigate(new Uri("/IxbeTor;component/Controls/TagDetailPage.xaml?tagId=" + selectedTagVO.Id, UriKind.Relative));
             }
             // Clears the selection so tapping the same tile again raises another change.
-            item.SelectedItem = null;
+            listBox.SelectedItem = null;
         }
 
         /// <summary>
@@ -521,8 +521,8 @@ namespace IxbeTor.Controls
             // A single item counts as no tags, so the empty message shows for a count of 0 or 1.
             if(count > 1)
             {
-                var rows = (int)Math.Ceiling(count / 2.0);
-                RecentTagsGrid.Width = rows * itemWidth;
+                var columns = (int)Math.Ceiling(count / 2.0);
+                RecentTagsGrid.Width = columns * itemWidth;
                 NoTagsTextBlock.Visibility = Visibility.Collapsed;
                 RecentTagsListBox.Visibility = Visibility.Visible;
             }

@@ -204,9 +204,9 @@ namespace IxbeTor.Controls
             if (_IsContextMenuOpen)
                 return;
 
-            VO.TagVO newTag = currentList.SelectedItem as VO.TagVO;
+            VO.TagVO selectedTag = currentList.SelectedItem as VO.TagVO;
             TransitioningContentControl.Instance.Transition = "DefaultTransition";
-            NavigationService.Navigate(new Uri("/IxbeTor;component/Controls/TagDetailPage.xaml?tagId=" + newTag.Id, UriKind.RelativeOrAbsolute));
+            NavigationService.Navigate(new Uri("/IxbeTor;component/Controls/TagDetailPage.xaml?tagId=" + selectedTag.Id, UriKind.RelativeOrAbsolute));
             // The reset lets the same tag be picked again on return; it re-enters this handler
             // with null.
             currentList.SelectedItem = null;

@@ -252,10 +252,10 @@ namespace IxbeTor.Helpers
 
         private void processAudio()
         {
-            byte[] recordBufferTrimmed = Resample.DoResample( recordStream.ToArray() );
+            byte[] resampledBuffer = Resample.DoResample( recordStream.ToArray() );
 
             resampleStream = new MemoryStream();
-            resampleStream.Write( recordBufferTrimmed, 0, recordBufferTrimmed.Length );
+            resampleStream.Write( resampledBuffer, 0, resampledBuffer.Length );
 
             aLawCompressStream = new MemoryStream();
             // One A-law byte per 16-bit little-endian sample, halving the size; the loop steps two
@@ -416,9 +416,9 @@ namespace IxbeTor.Helpers
                 if ( args.newTag != null )
                 {
                     // 23/08/12 Match Succeeded.
-                    var tagging = AddTagCommand.Execute( args.newTag );
+                    var addedTag = AddTagCommand.Execute( args.newTag );
                     // Success is reported with code 0 so it never forces a config refresh.
-                    this.FireTaggingComplete( true, false, false, 0, tagging, args.inGracePeriod );
+                    this.FireTaggingComplete( true, false, false, 0, addedTag, args.inGracePeriod );
                 }
                 else if (( args.matchError ) || ( garsarioNet.Response.errorCode != 0 ))
                 {
